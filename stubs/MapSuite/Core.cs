@@ -10,8 +10,7 @@ namespace ThinkGeo.MapSuite.Core
 {
     public enum GeographyUnit
     {
-        DecimalDegree,
-        Meter
+        DecimalDegree
     }
 
     public enum DrawingLevel
