@@ -56,7 +56,7 @@ namespace LANNOLOR.MapSuite.Example
             overlay.Layers.Add(layer);
 
             var form = new Form { Text = "AsyncAnimation example", Width = 640, Height = 400 };
-            var map = new AsyncDrawingMap { Dock = DockStyle.Fill, CurrentExtent = new RectangleShape(-1, -1, Columns, Rows) };
+            var map = new AsyncDrawingMap { Dock = DockStyle.Fill, CurrentExtent = new RectangleShape(-1, Rows, Columns, -1) };
             map.Overlays.Add(overlay);
             map.AnimationLegendStyle = new ValueStyle
             {

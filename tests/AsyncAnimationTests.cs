@@ -29,7 +29,7 @@ namespace LANNOLOR.MapSuite.Tests
 
         public AsyncAnimationTests()
         {
-            _map.CurrentExtent = new RectangleShape(0, 0, 100, 100);
+            _map.CurrentExtent = new RectangleShape(0, 100, 100, 0);
             _map.AnimationLegendStyle = LegendStyle();
             _map.GetTimeStepInfo = step => _map.Overlays.OfType<LayerOverlay>().ToDictionary(
                 overlay => overlay, overlay => Enumerable.Range(0, 4).ToDictionary(i => "f" + i, i => LegendAt(step, i)));
@@ -141,7 +141,7 @@ namespace LANNOLOR.MapSuite.Tests
             var syncOverlay = new AsyncDrawingOverlay();
             syncOverlay.Layers.Add(NewLayer(20));
             _map.Overlays.Add(syncOverlay);
-            AddOverlay(NewLayer(50));
+            var asyncOverlay = AddOverlay(NewLayer(50));
             _map.RegisterAsyncOverlays();
 
             _map.Refresh();
@@ -151,6 +151,24 @@ namespace LANNOLOR.MapSuite.Tests
             Assert.NotEqual(Grey, ColorAt(0, 50));
             WaitDrawn();
             Assert.Equal(new[] { Grey, Grey, Grey, Grey }, Enumerable.Range(0, 4).Select(i => ColorAt(i, 50)));
+
+            // The layers may change on the UI thread while the worker draws.
+            var emptyLayer = new InMemoryFeatureLayer();
+            for (int i = 0; i < 20000; i++)
+            {
+                asyncOverlay.Layers.Add(emptyLayer);
+            }
+
+            _map.Refresh();
+            var watch = Stopwatch.StartNew();
+            while (_map.AsyncDrawingOngoing && watch.ElapsedMilliseconds < 10000)
+            {
+                asyncOverlay.Layers.Add(emptyLayer);
+                asyncOverlay.Layers.RemoveAt(asyncOverlay.Layers.Count - 1);
+            }
+
+            WaitDrawn();
+            Assert.Equal(Grey, ColorAt(3, 50));
         }
 
         [Fact]
@@ -296,7 +314,7 @@ namespace LANNOLOR.MapSuite.Tests
             AssertStep(animationLayer, 1);
             Assert.All(otherLayer.InternalFeatures, feature => Assert.Equal("A", feature.ColumnValues[Legend]));
 
-            _map.CurrentExtent = new RectangleShape(0, 0, 100, 100);
+            _map.CurrentExtent = new RectangleShape(0, 100, 100, 0);
             Assert.True(layer.IsVisible);
             Assert.False(diff.IsVisible);
         }

@@ -75,12 +75,12 @@ namespace ThinkGeo.MapSuite.Core
 
     public class RectangleShape
     {
-        public RectangleShape(double minX, double minY, double maxX, double maxY)
+        public RectangleShape(double upperLeftX, double upperLeftY, double lowerRightX, double lowerRightY)
         {
-            MinX = minX;
-            MinY = minY;
-            MaxX = maxX;
-            MaxY = maxY;
+            MinX = upperLeftX;
+            MaxY = upperLeftY;
+            MaxX = lowerRightX;
+            MinY = lowerRightY;
         }
 
         internal double MinX { get; }
@@ -113,7 +113,7 @@ namespace ThinkGeo.MapSuite.Core
 
         public RectangleShape CloneDeep()
         {
-            return new RectangleShape(MinX, MinY, MaxX, MaxY);
+            return new RectangleShape(MinX, MaxY, MaxX, MinY);
         }
     }
 

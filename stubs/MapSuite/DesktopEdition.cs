@@ -56,7 +56,7 @@ namespace ThinkGeo.MapSuite.DesktopEdition
     public class WinformsMap : UserControl
     {
         private readonly Dictionary<Overlay, Bitmap> _overlayImages = new Dictionary<Overlay, Bitmap>();
-        private RectangleShape _currentExtent = new RectangleShape(-180, -90, 180, 90);
+        private RectangleShape _currentExtent = new RectangleShape(-180, 90, 180, -90);
 
         public event EventHandler<OverlaysDrawingWinformsMapEventArgs> OverlaysDrawing;
 

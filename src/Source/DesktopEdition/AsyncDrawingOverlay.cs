@@ -237,6 +237,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                 int width1 = (int)canvas.Width;
                 int height1 = (int)canvas.Height;
                 var unit = canvas.MapUnit;
+                var layers = Layers.ToList();
 
                 _ayncDrawingThread = new Thread(() =>
                 {
@@ -250,7 +251,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                     };
 
                     tempMapEngine.StaticLayers.Clear();
-                    foreach (var layer in Layers)
+                    foreach (var layer in layers)
                     {
                         tempMapEngine.StaticLayers.Add(layer);
                     }
