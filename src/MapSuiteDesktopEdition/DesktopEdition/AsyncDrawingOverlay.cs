@@ -17,8 +17,8 @@ namespace LANNOLOR.MapSuite.DesktopEdition
         private readonly List<AreaStyle> _curAnimLayerAreaStyles = new List<AreaStyle>();
         private readonly InMemoryFeatureLayer _diffAnimLayer = new InMemoryFeatureLayer();
         internal readonly object AsyncDrawingLock = new object();
-        private InMemoryFeatureLayer _curtLayerToAnimate;
-        private Thread _ayncDrawingThread;
+        private InMemoryFeatureLayer _curLayerToAnimate;
+        private Thread _asyncDrawingThread;
         private GeoImage PrevImage;
         private RectangleShape PrevExtent;
 
@@ -34,7 +34,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
             {
                 if (value)
                 {
-                    if (_curtLayerToAnimate == null)
+                    if (_curLayerToAnimate == null)
                     {
                         foreach (var layer in Layers)
                         {
@@ -48,7 +48,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                             layer.IsVisible = false;
                         }
 
-                        _curtLayerToAnimate.IsVisible = true;
+                        _curLayerToAnimate.IsVisible = true;
                     }
 
                     _diffAnimLayer.IsVisible = false;
@@ -76,12 +76,12 @@ namespace LANNOLOR.MapSuite.DesktopEdition
         {
             get
             {
-                return _curtLayerToAnimate;
+                return _curLayerToAnimate;
             }
 
             set
             {
-                _curtLayerToAnimate = value;
+                _curLayerToAnimate = value;
             }
         }
 
@@ -98,8 +98,8 @@ namespace LANNOLOR.MapSuite.DesktopEdition
         internal void EnableLegendStyle(bool enable)
         {
             _diffAnimLayer.ZoomLevelSet.ZoomLevel01.CustomStyles.Clear();
-            List<Layer> layers = new List<Layer>() { _curtLayerToAnimate };
-            if (_curtLayerToAnimate == null)
+            List<Layer> layers = new List<Layer>() { _curLayerToAnimate };
+            if (_curLayerToAnimate == null)
             {
                 layers = Layers.ToList();
             }
@@ -204,9 +204,9 @@ namespace LANNOLOR.MapSuite.DesktopEdition
 
         internal void AbortAsyncDrawingIfAny()
         {
-            if (_ayncDrawingThread != null && _ayncDrawingThread.IsAlive)
+            if (_asyncDrawingThread != null && _asyncDrawingThread.IsAlive)
             {
-                _ayncDrawingThread.Abort();
+                _asyncDrawingThread.Abort();
             }
         }
 
@@ -234,12 +234,12 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                 }
 
                 RectangleShape extent = (RectangleShape)canvas.CurrentWorldExtent.CloneDeep();
-                int width1 = (int)canvas.Width;
-                int height1 = (int)canvas.Height;
+                int imageWidth = (int)canvas.Width;
+                int imageHeight = (int)canvas.Height;
                 var unit = canvas.MapUnit;
                 var layers = Layers.ToList();
 
-                _ayncDrawingThread = new Thread(() =>
+                _asyncDrawingThread = new Thread(() =>
                 {
                     // Give it some time before starting
                     Thread.Sleep(30);
@@ -256,12 +256,12 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                         tempMapEngine.StaticLayers.Add(layer);
                     }
 
-                    Bitmap image1 = new Bitmap(width1, height1);
+                    Bitmap image = new Bitmap(imageWidth, imageHeight);
 
                     if (_activateDiffAnimationDrawing && !MapCtrl.AnimationWholeRefresh && PrevImage != null)
                     {
                         var center = PrevExtent.GetCenterPoint();
-                        tempMapEngine.Canvas.BeginDrawing(image1, extent, unit);
+                        tempMapEngine.Canvas.BeginDrawing(image, extent, unit);
                         tempMapEngine.Canvas.DrawWorldImageWithoutScaling(PrevImage, center.X, center.Y, DrawingLevel.LevelOne);
                         tempMapEngine.Canvas.EndDrawing();
                     }
@@ -271,7 +271,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                         try
                         {
                             tempMapEngine.OpenAllLayers();
-                            tempMapEngine.DrawStaticLayers(image1, unit);
+                            tempMapEngine.DrawStaticLayers(image, unit);
                             tempMapEngine.CloseAllLayers();
                         }
                         catch (Exception)
@@ -279,8 +279,8 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                         }
                     }
 
-                    GeoImage temp = tempMapEngine.Canvas.ToGeoImage(image1);
-                    image1.Dispose();
+                    GeoImage temp = tempMapEngine.Canvas.ToGeoImage(image);
+                    image.Dispose();
 
                     Interlocked.Exchange(ref PrevExtent, extent);
                     var prevtemp = Interlocked.Exchange(ref PrevImage, temp);
@@ -296,7 +296,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                     Priority = ThreadPriority.AboveNormal,
                     IsBackground = true,
                 };
-                _ayncDrawingThread.Start();
+                _asyncDrawingThread.Start();
             }
             else
             {
