@@ -223,9 +223,9 @@ namespace LANNOLOR.MapSuite.DesktopEdition
                 if (PrevImage != null && PrevExtent != null)
                 {
                     PointShape centerPoint = PrevExtent.GetCenterPoint();
-                    float width = ExtentHelper.GetScreenDistanceBetweenTwoWorldPoints(canvas.CurrentWorldExtent, PrevExtent.LowerLeftPoint, PrevExtent.UpperLeftPoint, MapCtrl.Width, MapCtrl.Height);
-                    float height = ExtentHelper.GetScreenDistanceBetweenTwoWorldPoints(canvas.CurrentWorldExtent, PrevExtent.LowerLeftPoint, PrevExtent.LowerRightPoint, MapCtrl.Width, MapCtrl.Height);
-                    canvas.DrawWorldImage(PrevImage, centerPoint.X, centerPoint.Y, height, width, DrawingLevel.LevelOne);
+                    float height = ExtentHelper.GetScreenDistanceBetweenTwoWorldPoints(canvas.CurrentWorldExtent, PrevExtent.LowerLeftPoint, PrevExtent.UpperLeftPoint, MapCtrl.Width, MapCtrl.Height);
+                    float width = ExtentHelper.GetScreenDistanceBetweenTwoWorldPoints(canvas.CurrentWorldExtent, PrevExtent.LowerLeftPoint, PrevExtent.LowerRightPoint, MapCtrl.Width, MapCtrl.Height);
+                    canvas.DrawWorldImage(PrevImage, centerPoint.X, centerPoint.Y, width, height, DrawingLevel.LevelOne);
                 }
 
                 if (MapCtrl.AsyncRefresh)
