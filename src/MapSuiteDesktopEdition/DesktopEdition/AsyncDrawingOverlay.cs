@@ -90,7 +90,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
         public AsyncDrawingOverlay()
         {
             _diffAnimLayer.Open();
-            _diffAnimLayer.Columns.Add(new FeatureSourceColumn("Legend"));
+            _diffAnimLayer.Columns.Add(new FeatureSourceColumn(AsyncAnimationManager.AnimationLegendColumnName));
             _diffAnimLayer.Close();
             _diffAnimLayer.ZoomLevelSet.ZoomLevel01.ApplyUntilZoomLevel = ApplyUntilZoomLevel.Level20;
         }
