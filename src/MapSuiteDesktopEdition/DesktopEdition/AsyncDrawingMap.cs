@@ -209,10 +209,7 @@ namespace LANNOLOR.MapSuite.DesktopEdition
 			else
 			{
 				for (int i = 0; i < _animationAsyncOverlays.Count; i++)
-				{
-					AsyncDrawingOverlay overlay = _animationAsyncOverlays[i];
-					overlay.EnableLegendStyle(true);
-				}
+					_animationAsyncOverlays[i].EnableLegendStyle(true);
 			}
 			Monitor.Exit(AnimationOverlaysLock);
 		}
